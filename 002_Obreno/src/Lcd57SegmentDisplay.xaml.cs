@@ -194,3 +194,17 @@ namespace Obreno
 
 
 }
+
+namespace Obreno
+{
+    /// <summary>
+    /// The LCD clock: its DataContext is an LCD57TimeViewModel.
+    /// </summary>
+    public partial class Lcd57SegmentDisplay : UserControl
+    {
+        public Lcd57SegmentDisplay()
+        {
+            InitializeComponent();
+        }
+    }
+}

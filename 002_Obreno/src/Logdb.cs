@@ -351,7 +351,6 @@ namespace Obreno
             if (item.Camera != null) local_camera = item.Camera;
             if (wpd_item == null)
             {
-                var fi = new System.IO.FileInfo(new_name);
                 return new RecordInfo()
                 {
                     from = item.FullFileName,

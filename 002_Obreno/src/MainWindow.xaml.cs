@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using Microsoft.VisualBasic.FileIO;
+using nstamper;
 
 namespace Obreno
 {

@@ -45,7 +45,7 @@ namespace Obreno
     /// <summary>
     /// Resource dictionary for nymacroeditor.xaml
     /// </summary>
-    public class NyMacroEditorResource : ResourceDictionary
+    public partial class NyMacroEditorResource : ResourceDictionary
     {
         public NyMacroEditorResource()
         {

@@ -1,0 +1,6 @@
+using System.Runtime.CompilerServices;
+using System.Windows;
+
+// The default styles of the controls are in Themes/Generic.xaml.
+[assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
+[assembly: InternalsVisibleTo("Obreno.Tests")]
