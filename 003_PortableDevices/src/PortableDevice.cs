@@ -156,11 +156,12 @@ namespace PortableDevices
             } while (fetched > 0);
         }
 
-        // Devices give dates as "2024/05/01:10:20:30.000" in local time.
+        // Devices give dates as "2024/05/01:10:20:30.000" in local time, or in the local form.
         private static DateTime ParseDate_(string i_date)
         {
             DateTime date;
-            if (DateTime.TryParseExact(i_date, "yyyy/MM/dd:HH:mm:ss.fff", null, System.Globalization.DateTimeStyles.None, out date))
+            if (DateTime.TryParseExact(i_date, "yyyy/MM/dd:HH:mm:ss.fff", null, System.Globalization.DateTimeStyles.None, out date)
+                || DateTime.TryParse(i_date, out date))
             {
                 return date;
             }
