@@ -28,6 +28,9 @@ namespace PortableDevices
 
         private readonly PortableDeviceClass m_device = new PortableDeviceClass();
         private bool m_isConnected;
+        // Taken once a connection, not once an object.
+        private IPortableDeviceContent m_content;
+        private IPortableDeviceProperties m_properties;
 
         public PortableDevice(string deviceId)
         {
@@ -57,6 +60,8 @@ namespace PortableDevices
             var clientInfo = (IPortableDeviceValues)new PortableDeviceTypesLib.PortableDeviceValues();
             m_device.Open(DeviceId, clientInfo);
             m_isConnected = true;
+            m_device.Content(out m_content);
+            m_content.Properties(out m_properties);
 
             IPortableDeviceValues values = GetValues_("DEVICE");
             string name;
@@ -72,21 +77,14 @@ namespace PortableDevices
             if (!m_isConnected) return;
             m_device.Close();
             m_isConnected = false;
-        }
-
-        private IPortableDeviceContent Content_()
-        {
-            IPortableDeviceContent content;
-            m_device.Content(out content);
-            return content;
+            m_content = null;
+            m_properties = null;
         }
 
         private IPortableDeviceValues GetValues_(string i_objectId)
         {
-            IPortableDeviceProperties properties;
-            Content_().Properties(out properties);
             IPortableDeviceValues values;
-            properties.GetValues(i_objectId, null, out values);
+            m_properties.GetValues(i_objectId, null, out values);
             return values;
         }
 
@@ -103,7 +101,7 @@ namespace PortableDevices
         private void GetContents_(WpdDeviceInfo i_info, string i_parentId, string i_parentPath, List<WpdItem> o_items, IProgress<ProgressReport> i_progress, CancellationToken i_cancelToken, List<string> i_ignorePaths)
         {
             IEnumPortableDeviceObjectIDs objectIds;
-            Content_().EnumObjects(0, i_parentId, null, out objectIds);
+            m_content.EnumObjects(0, i_parentId, null, out objectIds);
 
             uint fetched = 0;
             do
@@ -178,7 +176,7 @@ namespace PortableDevices
             var objectIds = (PortableDevicePropVariantCollection)new PortableDeviceTypesLib.PortableDevicePropVariantCollection();
             objectIds.Add(ref variant);
             PortableDevicePropVariantCollection results = null;
-            Content_().Delete(0, objectIds, ref results);
+            m_content.Delete(0, objectIds, ref results);
         }
 
         /// <summary>
@@ -187,7 +185,7 @@ namespace PortableDevices
         public void DownloadFile(PortableDeviceFile file, string i_path)
         {
             IPortableDeviceResources resources;
-            Content_().Transfer(out resources);
+            m_content.Transfer(out resources);
 
             PortableDeviceApiLib.IStream wpdStream;
             uint optimalTransferSize = 0;
