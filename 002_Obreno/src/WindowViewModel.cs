@@ -183,7 +183,8 @@ namespace Obreno
             AddFiles_(Path.Combine(i_root, "DCIM"), files, f => RulesFor_(f).Any());
             if (TransferJpegInNotDCIM)
             {
-                AddFiles_(i_root, files, f => !files.Contains(f) && Path.GetExtension(f).ToUpper() == ".JPG" && RulesFor_(f).Any());
+                var inDcim = new HashSet<string>(files);
+                AddFiles_(i_root, files, f => !inDcim.Contains(f) && Path.GetExtension(f).ToUpper() == ".JPG" && RulesFor_(f).Any());
             }
             return files;
         }
