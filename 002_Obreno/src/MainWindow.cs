@@ -320,8 +320,12 @@ namespace Obreno
             try
             {
                 int points = m_tracks.AddFile(i_fileName);
-                m_model.WindowSettings.LastLoadGPX = i_fileName;
-                m_model.IsDirty = true;
+                // The track loaded again at start is already the one saved.
+                if (m_model.WindowSettings.LastLoadGPX != i_fileName)
+                {
+                    m_model.WindowSettings.LastLoadGPX = i_fileName;
+                    m_model.IsDirty = true;
+                }
                 Log_(points + " track points from " + Path.GetFileName(i_fileName));
             }
             catch (Exception ex)
