@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Windows.Media.Imaging;
 
@@ -75,11 +76,14 @@ namespace nstamper
                 }
 
                 var mark = new GPSMark();
-                mark.TakenDateString = metadata.DateTaken;
+                // WPF gives DateTaken in the current culture and parses it back in the invariant
+                // culture, so TakenDateString is given in the invariant culture.
+                string dateTaken = metadata.DateTaken;
                 DateTime taken;
-                if (mark.TakenDateString != null && DateTime.TryParse(mark.TakenDateString, out taken))
+                if (dateTaken != null && DateTime.TryParse(dateTaken, out taken))
                 {
                     mark.TakenDate = taken;
+                    mark.TakenDateString = taken.ToString(CultureInfo.InvariantCulture);
                 }
                 mark.Title = metadata.Title;
                 mark.Comment = metadata.Comment;
