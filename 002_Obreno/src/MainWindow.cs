@@ -51,6 +51,9 @@ namespace Obreno
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
+            // The LEDs show a text only once their templates are applied.
+            StatusLED.Text = "READY";
+            CountLED.Text = "0".PadLeft(4);
             Log_("Obreno started");
             string gpx = m_model.WindowSettings.LastLoadGPX;
             if (!String.IsNullOrEmpty(gpx) && File.Exists(gpx))
@@ -191,7 +194,8 @@ namespace Obreno
 
         private DriveItemControl NewTile_()
         {
-            var tile = new DriveItemControl { Margin = new Thickness(4) };
+            // WPF opens only a menu that is already set; ContextMenuOpening replaces this one.
+            var tile = new DriveItemControl { Margin = new Thickness(4), ContextMenu = new ContextMenu() };
             tile.PreviewMenuAction = Transfer_;
             tile.MakeCopiedMenuAction = TreatAsCopied_;
             tile.MakeNotCopiedMenuAction = RemoveFromHistory_;
