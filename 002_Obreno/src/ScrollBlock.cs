@@ -16,6 +16,8 @@ namespace Obreno
         public ScrollBlock()
         {
             VerticalAlignment = VerticalAlignment.Top;
+            // LogTextBlock fades a new line in.
+            Opacity = 0;
         }
 
         public string OriginalText
