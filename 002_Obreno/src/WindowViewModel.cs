@@ -92,8 +92,12 @@ namespace Obreno
             set { m_eventName = value; OnPropertyChanged("EventName"); IsDirty = true; }
         }
 
+        /// <summary>
+        /// The last rule is kept: without a rule none can be duplicated.
+        /// </summary>
         public void RemoveCopier(CopierViewModel i_copier)
         {
+            if (Copiers.Count <= 1) return;
             Copiers.Remove(i_copier);
             IsDirty = true;
         }

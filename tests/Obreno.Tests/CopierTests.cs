@@ -49,6 +49,11 @@ namespace Obreno.Tests
             model.RemoveCopier(first);
             Assert.True(model.IsDirty);
             Assert.Equal(new[] { clone, second }, model.Copiers);
+
+            // The last rule stays.
+            model.RemoveCopier(clone);
+            model.RemoveCopier(second);
+            Assert.Equal(new[] { second }, model.Copiers);
         }
 
         [Fact]
