@@ -2,6 +2,7 @@ namespace Obreno
 {
 	using System;
 	using System.Collections.Generic;
+	using System.Globalization;
 	using System.Linq;
 	using System.Xml;
 	using System.Xml.Linq;
@@ -131,9 +132,9 @@ namespace Obreno
 					{
 						tmPoint = new TrackPoint()
 						{
-							Latitude = double.Parse(recd.Latitude.ToString()),
-							Longtude = double.Parse(recd.Longitude.ToString()),
-							Altitude = double.Parse(recd.Elevation.ToString()),
+							Latitude = double.Parse(recd.Latitude.ToString(), CultureInfo.InvariantCulture),
+							Longtude = double.Parse(recd.Longitude.ToString(), CultureInfo.InvariantCulture),
+							Altitude = double.Parse(recd.Elevation.ToString(), CultureInfo.InvariantCulture),
 							Time = DateTime.Parse(recd.Time.ToString())
 						};
 						added = true;
@@ -242,14 +243,14 @@ namespace Obreno
 					// Latitude, Longtude, Altitude
 					string coords = recd.Coord.ToString();
 					// A coord is split on whitespace into longitude, latitude and altitude, in
-					// that order.
+					// that order. One with fewer values leaves its point at zero.
 					string[] v = coords.Split();
 
-					if (v.Count() < 3) continue;
+					if (v.Count() < 3) { counter++; continue; }
 
-					trkPt.Longtude = Double.Parse(v[0]);
-					trkPt.Latitude = Double.Parse(v[1]);
-					trkPt.Altitude = Double.Parse(v[2]);
+					trkPt.Longtude = Double.Parse(v[0], CultureInfo.InvariantCulture);
+					trkPt.Latitude = Double.Parse(v[1], CultureInfo.InvariantCulture);
+					trkPt.Altitude = Double.Parse(v[2], CultureInfo.InvariantCulture);
 					counter++;
 				}
 
@@ -313,7 +314,8 @@ namespace Obreno
 				}
 			}
 
-			return true;
+			// False when no track holds a point.
+			return dist != Double.MaxValue;
 		}
 
 		/// <summary>
@@ -344,8 +346,9 @@ namespace Obreno
 						long t = tpt1.Time.Ticks - tpt0.Time.Ticks;
 						long i0 = time.Ticks - tpt0.Time.Ticks;
 						// Linear interpolation: with points at 10:00 and 10:02 and a time of
-						// 10:01, r is 0.5 and the result is the midpoint.
-						double r = (double)i0 / (double)t;
+						// 10:01, r is 0.5 and the result is the midpoint. Two points at one time
+						// give the first.
+						double r = (t == 0) ? 0 : (double)i0 / (double)t;
 						lat = r * (tpt1.Latitude - tpt0.Latitude) + tpt0.Latitude;
 						lng = r * (tpt1.Longtude - tpt0.Longtude) + tpt0.Longtude;
 						alt = r * (tpt1.Altitude - tpt0.Altitude) + tpt0.Altitude;

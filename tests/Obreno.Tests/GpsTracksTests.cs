@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -20,6 +21,20 @@ namespace Obreno.Tests
             return path;
         }
 
+        /// <summary>
+        /// Runs i_action under a culture whose decimal separator is a comma and group separator a dot.
+        /// </summary>
+        private static void InCommaCulture_(Action i_action)
+        {
+            var saved = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = comma;
+            try { i_action(); }
+            finally { CultureInfo.CurrentCulture = saved; }
+        }
+
         [Fact]
         public void Gpx11And10_PointsWithoutElevationOrTimeLeftOut_ReloadReplaces()
         {
@@ -35,6 +50,11 @@ namespace Obreno.Tests
             Assert.Equal(1, tracks.AddFile(gpx10));
             Assert.Equal(2, tracks.Tracks.Count);
             Assert.Equal(0, tracks.AddFile(Path.ChangeExtension(gpx10, "txt")));
+
+            // The file's dot decimals are read as such under a culture with a decimal comma.
+            InCommaCulture_(() => tracks.AddFile(gpx11));
+            var second = tracks.Tracks.Single(t => t.Name == gpx11).TrackPoints[1];
+            Assert.Equal(new[] { 35.2, 139.4, 30.0 }, new[] { second.Latitude, second.Longtude, second.Altitude });
         }
 
         [Fact]
@@ -53,6 +73,11 @@ namespace Obreno.Tests
             string uneven = Path.Combine(dir, "uneven.kml");
             File.WriteAllText(uneven, File.ReadAllText(kml).Replace("<when>2024-05-01T02:10:00Z</when>", ""));
             Assert.Equal(0, tracks.AddFile(uneven));
+
+            // The file's dot decimals are read as such under a culture with a decimal comma.
+            InCommaCulture_(() => tracks.AddFile(kml));
+            last = tracks.Tracks.Single(t => t.Name == kml).TrackPoints[1];
+            Assert.Equal(new[] { 35.2, 139.2, 15.0 }, new[] { last.Latitude, last.Longtude, last.Altitude });
         }
 
         [Fact]
