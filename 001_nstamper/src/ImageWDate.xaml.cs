@@ -67,9 +67,9 @@ namespace nstamper
                 // ビットマップイメージとして Image のソースに設定する
                 Image1.Source = img;
             }
-            catch (System.ArgumentException)
+            catch (System.Exception ex) when (ex is System.ArgumentException || ex is System.NotSupportedException || ex is System.FormatException)
             {
-                // A picture that fails to load is replaced by the error text on an empty
+                // A picture that fails to load or decode is replaced by the error text on an empty
                 // background, at a fixed font size of 12.
                 text = "LOAD ERROR " + i_fileName + " " + o_fileName + " " + i_text;
                 m_fontSize = 12;
