@@ -109,7 +109,7 @@ namespace Obreno
         public static void OnTextSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             DigitalLEDText ctl = d as DigitalLEDText;
-            // Before the template is applied m_sp is null, so TextSource changes are dropped until
+            // Before the template is applied m_sp is null, so TextSource changes wait until
             // OnApplyTemplate builds the LEDs.
             if ((ctl == null) || (ctl.m_sp == null) || (ctl.m_sp.Children == null))
                 return;
@@ -220,9 +220,10 @@ namespace Obreno
             base.OnApplyTemplate();
 
             // The template must hold a StackPanel named "sp"; otherwise m_sp stays null and
-            // nothing is drawn.
+            // nothing is drawn. The new LEDs get the TextSource set before the template.
             m_sp = Template.FindName("sp", this) as StackPanel;
             SetupStackPanel();
+            OnTextSourceChanged(this, new DependencyPropertyChangedEventArgs());
         }
 
         /// <summary>

@@ -254,8 +254,10 @@ namespace Obreno
             base.OnApplyTemplate();
             m_sp = Template.FindName("sp", this) as StackPanel;
             // Cells can only be created once the template's "sp" panel exists. Before that, text
-            // and brush changes leave no cells to update.
+            // and brush changes leave no cells to update, so both are applied here.
             SetupStackPanel();
+            OnLedBrushChanged(this, new DependencyPropertyChangedEventArgs());
+            OnTextSourceChanged(this, new DependencyPropertyChangedEventArgs());
         }
 
         //StackPanel

@@ -71,7 +71,7 @@ namespace Obreno
             if (obj.blinkGrid == null)
             {
                 // IsBlinking may be set before the template is applied. If G_Blink still cannot be
-                // found, this change is not applied to any grid.
+                // found, OnApplyTemplate applies this change once the grid is there.
                 obj.ApplyTemplate(); // ここで再度スタイルの適用
                 // スタイル適用しても取れない場合は、未適用で返す
                 if (obj.blinkGrid == null)
@@ -90,6 +90,7 @@ namespace Obreno
             base.OnApplyTemplate();
             // The template must name its blink Grid "G_Blink"; otherwise blinking is never shown.
             this.blinkGrid = this.Template.FindName("G_Blink", this) as Grid;
+            if (this.blinkGrid != null) this.blinkGrid.Visibility = this.IsBlinking ? Visibility.Visible : Visibility.Collapsed;
         }
     }
 }
