@@ -37,10 +37,12 @@ namespace Obreno {
             m_timer.Interval = TimeSpan.FromMilliseconds(16);
             m_timer.Tick += new EventHandler(m_timer_Tick);
             m_timer.Start();
+            Loaded += (s, e) => m_timer.Start();
+            Unloaded += (s, e) => m_timer.Stop();
         }
 
         /// <summary>
-        /// Runs every 16 ms for the whole life of the control; only APPERING and DISAPPEARING
+        /// Runs every 16 ms while the control is loaded; only APPERING and DISAPPEARING
         /// change anything.
         /// </summary>
         private void m_timer_Tick(object sender, EventArgs e) {

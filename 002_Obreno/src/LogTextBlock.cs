@@ -51,11 +51,13 @@ namespace Obreno
             this.m_scrollCount = 0;
 
             // About 60 ticks a second, so one line's scroll takes about 16 ticks, roughly a
-            // quarter second. The timer runs for the control's whole life.
+            // quarter second. The timer runs while the control is loaded.
             this.m_timer = new DispatcherTimer(DispatcherPriority.Render);
             this.m_timer.Tick += this.m_timer_Tick;
             this.m_timer.Interval = TimeSpan.FromMilliseconds(16);// 60FPS
             this.m_timer.Start();
+            this.Loaded += (s, e) => this.m_timer.Start();
+            this.Unloaded += (s, e) => this.m_timer.Stop();
         }
 
         public override void OnApplyTemplate()
@@ -231,7 +233,7 @@ namespace Obreno
             if (!this.IsRichAnimation)
             {
                 newLabel.Opacity = 1.0;
-                newLabel.Len = i_text.Length;
+                if (i_text != null) newLabel.Len = i_text.Length;
             }
 
             this.m_grid.Children.Add(newLabel);
