@@ -74,11 +74,13 @@ namespace Obreno
 
             bool insertion_happend = false;
             bool ejection_happend = false;
+            bool[] listed = new bool[numDrives];
             foreach (var d in drives)
             {
                 int index = Name2Index(d.RootDirectory.FullName);
                 if (index == -1)
                     continue;
+                listed[index] = true;
 
                 // A drive counts only if it is removable, ready and, unless the option is on, has
                 // a DCIM folder at its root. "E:\" + "DCIM" gives "E:\DCIM".
@@ -96,6 +98,15 @@ namespace Obreno
                     tmpDrives.Add(d);
                 
                 m_readyDrivesPrev[index] = ready;
+            }
+            // A drive whose letter has left the list is ejected too.
+            for (int n = 0; n < numDrives; n++)
+            {
+                if (!listed[n] && m_readyDrivesPrev[n])
+                {
+                    ejection_happend = true;
+                    m_readyDrivesPrev[n] = false;
+                }
             }
 
             // Both events get the full list of drives ready now, not only the changed ones, so

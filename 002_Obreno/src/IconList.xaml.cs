@@ -75,6 +75,7 @@ namespace Obreno
 					ix.Handle,
 					Int32Rect.Empty,
 					BitmapSizeOptions.FromWidthAndHeight(32, 32));
+				ix.Dispose();
 				i.Width = 32;
 				i.Height = 32;
 				i.ToolTip = x;

@@ -317,10 +317,10 @@ namespace Obreno
                     while (reader.Read())
                     {
                         count++;
-                        int fsize;
+                        long fsize;
                         // Column 3 is size, by its position in the create statement. Values that
-                        // do not parse as int are left out of the total.
-                        if (int.TryParse(reader[3].ToString(), out fsize))
+                        // do not parse as long are left out of the total.
+                        if (long.TryParse(reader[3].ToString(), out fsize))
                         {
                             total_size += fsize;
                         }

@@ -394,6 +394,10 @@ namespace Obreno
             // "_".
             if (c != null && d != null && e != null)
             {
+                // Null names become "" so the Replace calls below cannot throw, as in SetLocation.
+                if (c.Name1 == null) c.Name1 = "";
+                if (d.Name1 == null) d.Name1 = "";
+                if (e.Name1 == null) e.Name1 = "";
                 // PrefIndex must be a valid index into PrefName.
                 Name0 = RefPointBase.PrefName[c.PrefIndex];
 
