@@ -112,8 +112,11 @@ namespace PortableDevices
 				// A null device ID collects items from every registered device into one list.
 				if (w.ID == i_deviceID || i_deviceID == null) {
 					w.Device.Connect ();
-					w.Device.GetContents2 ( w, devices, progress, cancelToken, ignorePaths );
-					w.Device.Disconnect ();
+					try {
+						w.Device.GetContents2 ( w, devices, progress, cancelToken, ignorePaths );
+					} finally {
+						w.Device.Disconnect ();
+					}
 				}
 			}
 			return devices;
