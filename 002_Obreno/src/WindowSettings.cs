@@ -41,14 +41,4 @@ namespace Obreno
         /// </summary>
         public string LastLoadGPX { get; set; }
     }
-
-    /// <summary>
-    /// Resource dictionary for nymacroeditor.xaml
-    /// </summary>
-    public partial class NyMacroEditorResource : ResourceDictionary
-    {
-        public NyMacroEditorResource()
-        {
-        }
-    }
 }
