@@ -30,7 +30,7 @@ namespace Obreno
         private List<ScrollBlock> m_line;
 
         /// <summary>
-        /// Matches the 16-step scroll and the -16 start of each new line.
+        /// Each new line starts one line height up and scrolls down by it.
         /// </summary>
         private const int m_lineHeight = 16;
 
@@ -223,11 +223,11 @@ namespace Obreno
             // Settles the previous scroll so each message starts from final positions.
             FlushScroll_();
             // append
-            this.m_scrollCount += 16;
+            this.m_scrollCount += m_lineHeight;
             var newLabel = new ScrollBlock
             {
                 OriginalText = i_text,
-                Y = -16,
+                Y = -m_lineHeight,
                 Foreground = i_brush,
             };
             if (!this.IsRichAnimation)
