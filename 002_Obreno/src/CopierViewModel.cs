@@ -295,13 +295,12 @@ namespace Obreno {
 				return m_extensions;
 			}
 			set {
-				List<string> x = value;
-				if (x == null) {
+				if (value == null) {
 					ExtensionsText = "";
 					UpdateExtensions_();
 				} else {
 					string es = "";
-					foreach ( string e in x ) {
+					foreach ( string e in value ) {
 						es = es + e.ToUpper() + " ";
 					}
 					ExtensionsText = es;

@@ -123,11 +123,9 @@ namespace Obreno
         /// </summary>
         private void Update_()
         {
-            var p = this;
-
             // Before OnApplyTemplate runs there are no paths, so a text change at that point is
             // ignored and the Loaded handler draws it later.
-            if (null == p.m_paths)
+            if (null == this.m_paths)
             {
                 return;
             }
@@ -137,9 +135,9 @@ namespace Obreno
             {
                 // Paths that are missing from the template are skipped here, so templates with
                 // fewer shapes still clear without error.
-                if (null != p.m_paths[i])
+                if (null != this.m_paths[i])
                 {
-                    p.m_paths[i].Fill = m_offBrush;
+                    this.m_paths[i].Fill = m_offBrush;
                 }
             }
 
@@ -147,7 +145,7 @@ namespace Obreno
             var ledOn = System.Windows.Media.Brushes.White;
 
             // Null or empty text leaves every segment unlit rather than failing on Text[0].
-            if (string.IsNullOrEmpty(p.Text))
+            if (string.IsNullOrEmpty(this.Text))
             {
                 return;
             }
@@ -156,14 +154,14 @@ namespace Obreno
             List<int> list;
             // Only the first character is shown; "AB" lights 'A'. A character not in the table
             // leaves the display all dark.
-            if (m_ledDict.TryGetValue(p.Text[0], out list))
+            if (m_ledDict.TryGetValue(this.Text[0], out list))
             {
                 // 表示すべきパスに対して色を設定。
                 foreach (int n in list)
                 {
                     // Index n must name a path present in the template, or this throws a
                     // NullReferenceException.
-                    p.m_paths[n].Fill = ledOn;
+                    this.m_paths[n].Fill = ledOn;
                 }
             }
         }

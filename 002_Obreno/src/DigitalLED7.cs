@@ -114,11 +114,9 @@ namespace Obreno
         /// </summary>
         private void Update_()
         {
-            var p = this;
-
             // With no template applied yet, there is nothing to paint; the Loaded handler repaints
             // the display later.
-            if (null == p.m_paths)
+            if (null == this.m_paths)
             {
                 return;
             }
@@ -126,14 +124,14 @@ namespace Obreno
             // (0～49) 全てのパスを「不点灯色」に。
             for (int i = 0; i < max_path; i++)
             {
-                if (null != p.m_paths[i])
+                if (null != this.m_paths[i])
                 {
-                    p.m_paths[i].Fill = m_offBrush;
+                    this.m_paths[i].Fill = m_offBrush;
                 }
             }
 
             // Null or empty text leaves every segment dark instead of failing on Text[0].
-            if (string.IsNullOrEmpty(p.Text))
+            if (string.IsNullOrEmpty(this.Text))
             {
                 return;
             }
@@ -142,14 +140,14 @@ namespace Obreno
             List<int> list;
             // Only the first character is displayed; unmapped characters, including lower case,
             // leave every segment dark.
-            if (m_ledDict.TryGetValue(p.Text[0], out list))
+            if (m_ledDict.TryGetValue(this.Text[0], out list))
             {
                 // 表示すべきパスに対して色を設定。
                 foreach (int n in list)
                 {
                     // The lit colour follows Foreground at the moment of this update, so a later
                     // Foreground change needs Refresh to take effect.
-                    p.m_paths[n].Fill = this.Foreground;
+                    this.m_paths[n].Fill = this.Foreground;
                 }
             }
         }

@@ -348,7 +348,7 @@ namespace Obreno
 						// Linear interpolation: with points at 10:00 and 10:02 and a time of
 						// 10:01, r is 0.5 and the result is the midpoint. Two points at one time
 						// give the first.
-						double r = (t == 0) ? 0 : (double)i0 / (double)t;
+						double r = (t == 0) ? 0 : (double)i0 / t;
 						lat = r * (tpt1.Latitude - tpt0.Latitude) + tpt0.Latitude;
 						lng = r * (tpt1.Longtude - tpt0.Longtude) + tpt0.Longtude;
 						alt = r * (tpt1.Altitude - tpt0.Altitude) + tpt0.Altitude;

@@ -122,9 +122,7 @@ namespace Obreno
             // target always receives a list.
             if (s == null)
             {
-                List<string> errList = new List<string>();
-
-                return errList;
+                return new List<string>();
             }
 
 
@@ -132,10 +130,7 @@ namespace Obreno
             // spaces are handled depends on it.
             string[] sa = GlobalVars.Instance.StringSplitter(s);
 
-            List<string> list = new List<string>(sa);
-
-
-            return list;
+            return new List<string>(sa);
         }
     }
 
@@ -148,16 +143,16 @@ namespace Obreno
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            ObservableCollection<string> stringModelLoadList = value as ObservableCollection<string>;
+            ObservableCollection<string> stringCollection = value as ObservableCollection<string>;
 
-            if (stringModelLoadList == null)
+            if (stringCollection == null)
                 return "";
 
             string s = "";
 
             // The same space-appending rule as for lists applies here, giving one trailing space
             // after the last item.
-            foreach (string str in stringModelLoadList)
+            foreach (string str in stringCollection)
             {
                 s = s + str + " ";
             }
@@ -171,9 +166,7 @@ namespace Obreno
 
             if (s == null)
             {
-                ObservableCollection<string> errList = new ObservableCollection<string>();
-
-                return errList;
+                return new ObservableCollection<string>();
             }
 
 
@@ -181,10 +174,7 @@ namespace Obreno
 
             // A new collection is built on each call, so anything holding the old collection stops
             // seeing updates from this binding.
-            ObservableCollection<string> list = new ObservableCollection<string>(sa);
-
-
-            return list;
+            return new ObservableCollection<string>(sa);
         }
     }
 
