@@ -299,16 +299,16 @@ namespace Obreno
 			// Because of >=, the later of two equally near points wins.
 			double dist = Double.MaxValue;
 
-			foreach (var segs in m_tracks)
+			foreach (var segment in m_tracks)
 			{
-				foreach (var tracks in segs.TrackPoints)
+				foreach (var point in segment.TrackPoints)
 				{
-					double d = (tracks.Latitude - latM) * (tracks.Latitude - latM)
-						+ (tracks.Longtude - lngM) * (tracks.Longtude - lngM);
+					double d = (point.Latitude - latM) * (point.Latitude - latM)
+						+ (point.Longtude - lngM) * (point.Longtude - lngM);
 					if (dist >= d)
 					{
-						lat = tracks.Latitude;
-						lng = tracks.Longtude;
+						lat = point.Latitude;
+						lng = point.Longtude;
 						dist = d;
 					}
 				}
@@ -335,12 +335,12 @@ namespace Obreno
 			// Returns the first pair of neighbouring points, searching segments in list order,
 			// whose times bracket the given time. This assumes the points in each segment are in
 			// time order.
-			foreach (var segs in m_tracks)
+			foreach (var segment in m_tracks)
 			{
-				for (int i = 0; i < segs.TrackPoints.Count - 1; i++)
+				for (int i = 0; i < segment.TrackPoints.Count - 1; i++)
 				{
-					TrackPoint tpt0 = segs.TrackPoints[i];
-					TrackPoint tpt1 = segs.TrackPoints[i + 1];
+					TrackPoint tpt0 = segment.TrackPoints[i];
+					TrackPoint tpt1 = segment.TrackPoints[i + 1];
 					if (tpt0.Time <= time && time <= tpt1.Time)
 					{
 						long t = tpt1.Time.Ticks - tpt0.Time.Ticks;

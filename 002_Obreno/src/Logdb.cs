@@ -443,16 +443,16 @@ namespace Obreno
                             while (reader.Read())
                             {
                                 // id,name,size,camera,date,import_date,import_name,media_id
-                                string Val4 = "";
-                                string Val5 = "";
+                                string dateText = "";
+                                string importDateText = "";
                                 try
                                 {
                                     // Stored UTC ticks are shown in local time. A row whose dates
                                     // cannot be read keeps both date fields empty.
                                     DateTime date = new System.DateTime(reader.GetInt64(colDate), System.DateTimeKind.Utc).ToLocalTime();
                                     DateTime iDate = new System.DateTime(reader.GetInt64(colImportDate), System.DateTimeKind.Utc).ToLocalTime();
-                                    Val4 = date.ToLongDateString()+" "+date.ToLongTimeString();
-                                    Val5 = iDate.ToLongDateString() + " " + iDate.ToLongTimeString();
+                                    dateText = date.ToLongDateString()+" "+date.ToLongTimeString();
+                                    importDateText = iDate.ToLongDateString() + " " + iDate.ToLongTimeString();
                                 }
                                 catch
                                 {
@@ -462,8 +462,8 @@ namespace Obreno
                                                 reader["name"] + "," +
                                                 reader["size"] + "," +
                                                 reader["camera"] + "," +
-                                                Val4+ "," +
-                                                Val5 + "," +
+                                                dateText+ "," +
+                                                importDateText + "," +
                                                 reader["import_name"] + "," +
                                                 reader["media_id"]
                                                 );
