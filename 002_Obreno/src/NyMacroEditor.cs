@@ -115,7 +115,7 @@ namespace Obreno
         }
 
 
-        #region MusicMacro
+        #region MacroText
         //プロパティに取り込んでそこから参照するようにしている
         public string MacroText
         {
@@ -133,7 +133,7 @@ namespace Obreno
         public static void OnMacroTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
         }
-        #endregion MusicMacro
+        #endregion MacroText
 
 
         /// <summary>
